@@ -12,11 +12,6 @@ using ReceiptCapture.Core.Redaction;
 namespace ReceiptCapture.Core.Compliance;
 
 /// <summary>
-/// Declared from least to most severe, so the underlying values 0 to 3 rise with severity.
-/// </summary>
-public enum FindingSeverity { Low, Medium, High, Critical }
-
-/// <summary>
 /// One thing found in one file. Deliberately free of the matched value itself — only
 /// a masked preview — so a report or an exception trace cannot leak what it found.
 /// </summary>
@@ -216,7 +211,7 @@ public sealed class ComplianceProfile
 
     /// <summary>
     /// Uses the first check for a kind if several list it, and Medium for a kind the profile lists
-    /// nowhere. With Ssn set to Critical and no Email check, Ssn gives Critical and Email gives
+    /// nowhere. With Ssn set to High and no Email check, Ssn gives High and Email gives
     /// Medium.
     /// </summary>
     public FindingSeverity SeverityOf(SensitiveKind kind)

@@ -93,9 +93,9 @@ public static class ComplianceScanner
                     Line: line,
                     Kind: match.Kind,
                     Severity: match.Kind == SensitiveKind.CustomTerm ? FindingSeverity.Medium : profile.SeverityOf(match.Kind),
-                    What: Describe(match.Kind, value),
-                    Excerpt: MatchMasker.Mask(match.Kind, value),
-                    Location: null));
+                    Description: Describe(match.Kind, value),
+                    MaskedValue: MatchMasker.Mask(match.Kind, value),
+                    Area: null));
             }
         }
 
@@ -116,9 +116,9 @@ public static class ComplianceScanner
                         Line: LineOf(inner.Text, match.Start),
                         Kind: match.Kind,
                         Severity: match.Kind == SensitiveKind.CustomTerm ? FindingSeverity.Medium : profile.SeverityOf(match.Kind),
-                        What: Describe(match.Kind, value),
-                        Excerpt: MatchMasker.Mask(match.Kind, value),
-                        Location: inner.Area));
+                        Description: Describe(match.Kind, value),
+                        MaskedValue: MatchMasker.Mask(match.Kind, value),
+                        Area: inner.Area));
                 }
             }
 

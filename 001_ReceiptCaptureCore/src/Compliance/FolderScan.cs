@@ -49,7 +49,7 @@ public static class FolderScan
             if (name.StartsWith("~$", StringComparison.Ordinal))
                 continue; // Word lock files
 
-            if (ReceiptCapture.Core.Redaction.InputFile.Classify(path) == ReceiptCapture.Core.Redaction.InputFileKind.Unsupported)
+            if (ReceiptCapture.Core.Redaction.InputFile.Classify(path) == ReceiptCapture.Core.Redaction.InputKind.Unsupported)
             {
                 unsupported++;
                 continue;

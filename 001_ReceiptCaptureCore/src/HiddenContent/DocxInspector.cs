@@ -274,7 +274,7 @@ public static class DocxInspector
             // At most four masked names are listed: with six embeddings the list ends with " and 2
             // more".
             var names = string.Join(", ", embedded.Take(4).Select(MatchMasker.MaskFileName)) + (embedded.Count > 4 ? $" and {embedded.Count - 4} more" : "");
-            items.Add(new HiddenItem(HiddenCategory.EmbeddedObjects, FindingSeverity.High, $"{embedded.Count} embedded file{(embedded.Count == 1 ? "" : "s")} or object{(embedded.Count == 1 ? "" : "s")}: {names}", "Attachments"));
+            items.Add(new HiddenItem(HiddenCategory.Attachments, FindingSeverity.High, $"{embedded.Count} embedded file{(embedded.Count == 1 ? "" : "s")} or object{(embedded.Count == 1 ? "" : "s")}: {names}", "Attachments"));
         }
 
         // Any docProps/thumbnail.* entry counts, whatever its extension.
@@ -336,7 +336,7 @@ public static class DocxInspector
     /// Returns "" for no authors, otherwise " by " plus up to four masked names; seven authors give
     /// four names and " and 3 more". The leading space lets callers append the result directly.
     /// </summary>
-    private static string ByAuthors(IReadOnlyList<string> authors)
+    internal static string ByAuthors(IReadOnlyList<string> authors)
     {
         var names = authors.Where(a => !string.IsNullOrWhiteSpace(a)).Select(a => MatchMasker.MaskName(a)).Take(4).ToList();
         return names.Count == 0 ? "" : " by " + string.Join(", ", names) + (authors.Count > 4 ? $" and {authors.Count - 4} more" : "");

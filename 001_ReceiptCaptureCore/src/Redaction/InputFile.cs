@@ -3,7 +3,6 @@
  * matching file-dialog filter and message text. It also detects .docx files that are really
  * encrypted compound files. Only IsEncryptedDocx opens a file.
  */
-using ReceiptCapture.Core.Docx;
 
 namespace ReceiptCapture.Core.Redaction;
 

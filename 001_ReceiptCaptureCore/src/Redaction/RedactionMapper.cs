@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ReceiptCapture.Core.Models;
 
 namespace ReceiptCapture.Core.Redaction;
 

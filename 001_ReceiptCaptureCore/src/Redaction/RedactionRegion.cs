@@ -3,7 +3,6 @@
  * notifications through SetProperty, so a review screen can toggle it, and a null Kind marks a
  * hand-drawn box.
  */
-using ReceiptCapture.Core.Models;
 
 namespace ReceiptCapture.Core.Redaction;
 

@@ -1,0 +1,33 @@
+using ReceiptCapture.Core.Integrity;
+
+namespace ReceiptCapture.Core.Tests;
+
+public class IntegrityTests
+{
+    [Fact]
+    public void A_manifest_then_a_check_names_the_changed_missing_and_added_files()
+    {
+        using var temp = new TempFolder();
+        var folder = Directory.CreateDirectory(temp.File("matter")).FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        File.WriteAllText(Path.Combine(folder, "same.txt"), "same");
+        File.WriteAllText(Path.Combine(folder, "sub", "edit.txt"), "before");
+        File.WriteAllText(Path.Combine(folder, "gone.txt"), "gone");
+
+        var manifest = IntegrityChecker.Create(folder, "tests", "me", DateTimeOffset.Now);
+        var saved = temp.File("manifest.json");
+        manifest.Save(saved);
+
+        File.WriteAllText(Path.Combine(folder, "sub", "edit.txt"), "after!");
+        File.Delete(Path.Combine(folder, "gone.txt"));
+        File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
+        var result = IntegrityChecker.Verify(IntegrityManifest.Load(saved), folder);
+
+        Assert.Equal(3, manifest.FileCount);
+        Assert.False(result.AllGood);
+        Assert.Equal(VerifyStatus.Matches, result.Items.Single(i => i.Path == "same.txt").Status);
+        Assert.Equal(VerifyStatus.Changed, result.Items.Single(i => i.Path == "sub/edit.txt").Status);
+        Assert.Equal(VerifyStatus.Missing, result.Items.Single(i => i.Path == "gone.txt").Status);
+        Assert.Equal(VerifyStatus.Added, result.Items.Single(i => i.Path == "new.txt").Status);
+    }
+}
