@@ -83,7 +83,7 @@ public static class ReceiptParser
     /// Rules are scored in this order, and only a strictly higher score replaces the leader, so on
     /// a tie the earlier rule wins.
     /// </summary>
-    private static readonly (string Category, Regex Rx)[] CategoryRules =
+    internal static readonly (string Category, Regex Rx)[] CategoryRules =
     {
         ("Meals & Entertainment", new Regex(@"\b(restaurant|cafe|café|coffee|diner|pizza|pizzeria|grill|bistro|burger|bakery|tavern|pub|deli|catering|starbucks|mcdonald'?s|subway|cinema|theater|theatre)\b", Opts)),
         ("Fuel",                  new Regex(@"\b(gas\s+station|fuel|unleaded|diesel|gallons?|shell|exxon|chevron|sunoco|marathon|speedway|bp)\b", Opts)),
