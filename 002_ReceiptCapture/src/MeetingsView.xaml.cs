@@ -79,7 +79,7 @@ namespace ReceiptCapture
             // Example: a title "Sync: A/B" becomes "Sync- A-B", giving the suggested name "Sync-
             // A-B - transcript.txt".
             string safeTitle = new string(
-                export.Value.DefaultName.Select(c =>
+                export.Value.Title.Select(c =>
                         Path.GetInvalidFileNameChars().Contains(c) ? '-' : c
                     )
                     .ToArray()

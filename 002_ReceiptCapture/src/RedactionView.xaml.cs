@@ -102,7 +102,7 @@ public partial class RedactionView : UserControl
 
         // Only the first supported path is opened and the rest are ignored; for example, with
         // paths [a, b] where a classifies as Unsupported, b is opened.
-        var first = paths.FirstOrDefault(p => InputFile.Classify(p) != InputFileKind.Unsupported);
+        var first = paths.FirstOrDefault(p => InputFile.Classify(p) != InputKind.Unsupported);
         // Nothing supported was dropped, so the user gets a hint listing the accepted kinds.
         if (first is null)
         {

@@ -51,4 +51,8 @@ public enum SensitiveKind
     Address,
     /// <summary>A 5- or 9-digit U.S. ZIP code, used as a re-identification quasi-identifier in quasi-identifier profiles.</summary>
     ZipCode,
+    /// <summary>A barcode on an ID card, which repeats the card's printed details.</summary>
+    BarcodeIdCard,
+    /// <summary>A barcode whose content carries personal details.</summary>
+    BarcodeMeta,
 }

@@ -7,6 +7,7 @@
  * pool.
  */
 using System.IO;
+using ReceiptCapture.Core.Pdf;
 using ReceiptCapture.Core.Redaction;
 using System.Windows;
 using System.Windows.Media;

@@ -129,7 +129,7 @@ public sealed class WindowsRedactionService : IRedactionService
             // becomes a PdfPasswordException that records whether a password was tried. Everything
             // else becomes a generic error that keeps the original as the inner exception.
             if (PdfEncryptionProbe.IsEncrypted(path))
-                throw new PdfPasswordException(path, wasSupplied: password != null);
+                throw new PdfPasswordException(path, wrongPassword: password != null);
             throw new InvalidOperationException(
                 $"Couldn't open {Path.GetFileName(path)} ({ex.Message}). The file may be damaged.", ex);
         }

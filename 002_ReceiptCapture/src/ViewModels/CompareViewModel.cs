@@ -282,12 +282,12 @@ public sealed class CompareViewModel : ObservableObject
             _diff = diff;
             _info = new ComparisonInfo(
                 OriginalName: Path.GetFileName(originalPath),
-                OriginalHash: oldHash,
-                OriginalSize: new FileInfo(originalPath).Length,
+                OriginalSha256: oldHash,
+                OriginalBytes: new FileInfo(originalPath).Length,
                 RevisedName: Path.GetFileName(revisedPath),
-                RevisedHash: newHash,
-                RevisedSize: new FileInfo(revisedPath).Length,
-                ComparedAt: DateTimeOffset.Now,
+                RevisedSha256: newHash,
+                RevisedBytes: new FileInfo(revisedPath).Length,
+                GeneratedAt: DateTimeOffset.Now,
                 AppVersion: AppInfo.Version,
                 Notes: notes);
 

@@ -785,7 +785,7 @@ public sealed class ComplianceViewModel : ObservableObject
             // With searchable copies off, no word layer is built, so the page is picture only.
             var words = KeepPdfSearchable ? OcrTextLayer.Build(page, nothingCovered) : null;
             images.Add(new PdfPageImage(pixels, page.PixelWidth, page.PixelHeight, page.WidthPoints, page.HeightPoints,
-                Quality: 3, Words: words));
+                Components: 3, Text: words));
         }
 
         // Makes sure the destination folder exists before writing.

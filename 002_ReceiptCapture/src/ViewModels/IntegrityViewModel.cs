@@ -234,7 +234,7 @@ public sealed class IntegrityViewModel : ObservableObject
 
             var manifest = await Task.Run(() => IntegrityChecker.Create(
                 folder, Tool, Who, DateTimeOffset.Now, matter: matter, preparedBy: preparedBy, notes: notes,
-                progress: progress, cancellationToken: token));
+                progress: progress, cancel: token));
 
             Created = manifest;
             Status = "Done. Save the manifest, and keep the list fingerprint somewhere independent.";
@@ -465,7 +465,7 @@ public sealed class IntegrityViewModel : ObservableObject
             // The timestamp is taken before Verify starts, so it marks the start of the check.
             _checkedAt = DateTimeOffset.Now;
             var result = await Task.Run(() => IntegrityChecker.Verify(
-                manifest, folder, exclude, progress: progress, cancellationToken: token));
+                manifest, folder, exclude, progress: progress, cancel: token));
 
             // This runs after the await, back on the UI thread, so the change notices reach bound
             // controls there.

@@ -424,7 +424,7 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
         }
 
         meeting.DurationSeconds = elapsed.TotalSeconds;
-        meeting.Status = MeetingStatus.Ready;
+        meeting.Status = MeetingStatus.Completed;
         // Saves the final duration and the Ready status together. A save failure only shows up in
         // Status.
         SaveNow(meeting);
@@ -713,8 +713,8 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
             ? "No lines could be labelled this way. Lines you've already labelled are left alone, " +
               "and lines where both sides were talking or the sound was unclear are left blank. " +
               "You can still label them by hand."
-            : $"{result.Labeled} line(s) were labelled \"{SpeakerLabels.You}\" or " +
-              $"\"{SpeakerLabels.OtherParticipants}\". {result.Unclear} line(s) couldn't be told " +
+            : $"{result.Labeled} line(s) were labelled \"{SpeakerActivityLabeler.YouLabel}\" or " +
+              $"\"{SpeakerActivityLabeler.OthersLabel}\". {result.Unclear} line(s) couldn't be told " +
               $"apart and were left blank.\n\n" +
               $"These are suggestions based on whether the microphone or the computer's sound was " +
               $"active. Please check them, and rename them to the real names if you like.");

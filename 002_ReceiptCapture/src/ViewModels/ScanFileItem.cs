@@ -2,6 +2,7 @@
  * Holds one file chosen for scanning together with its scan result. It keeps the shown status text
  * in step with that result and shows a folder-relative name when one was given.
  */
+using System.IO;
 using ReceiptCapture.Core;
 using ReceiptCapture.Core.Compliance;
 

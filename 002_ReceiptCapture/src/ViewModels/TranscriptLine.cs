@@ -4,7 +4,6 @@
  * display.
  */
 using ReceiptCapture.Core;
-using ReceiptCapture.Core.Services;
 
 namespace ReceiptCapture.ViewModels;
 

@@ -112,7 +112,7 @@ namespace ReceiptCapture.ViewModels
             }
 
             // Re-read the watched folders (renames/toggles take effect immediately).
-            _engine.Sync(markExistingHandled: true);
+            _engine.Sync(sweepNew: true);
             // Runs after Sync so each editor's refreshed state reflects the newly synced engine.
             foreach (var editor in Workflows)
                 editor.RefreshState();

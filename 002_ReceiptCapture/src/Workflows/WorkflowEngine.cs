@@ -280,7 +280,7 @@ public sealed class WorkflowEngine : IDisposable
 
         // Not a recognised input - a zip, a text file, an exe. Non-input files are skipped
         // silently; the workflow has no opinion about them.
-        return InputFile.Classify(path) != InputType.NotSupported;
+        return InputFile.Classify(path) != InputKind.Unsupported;
     }
 
     // ---- the work ----

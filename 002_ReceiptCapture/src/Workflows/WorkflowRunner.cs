@@ -107,7 +107,7 @@ public sealed class WorkflowRunner
             {
                 // The report holds this single result, and Deep is always false for workflow runs.
                 var report = new ScanReport(profile, [result], finished,
-                    AppInfo.Version, terms.Length, Deep: false, CheckedHidden: wf.CheckHiddenContent);
+                    AppInfo.Version, terms.Length, stoppedEarly: false, checkedHiddenContent: wf.CheckHiddenContent);
                 // UniquePath keeps earlier reports for the same name, so a second one becomes "…
                 // compliance report (2).html".
                 reportPath = UniquePath(Path.Combine(wf.OutputFolder, "Reports",
@@ -120,7 +120,7 @@ public sealed class WorkflowRunner
             // The report was already written, so a file the scanner could not complete still has
             // its report linked in the log. Remember is false here, so the next run tries the file
             // again.
-            if (result.Outcome != ScanOutcome.Done)
+            if (result.Outcome != ScanOutcome.Scanned)
                 return Finish(wf, displayName, "Not scanned: " + (result.Note ?? result.StatusText),
                     0, 0, null, null, null, reportPath, sha, remember: false);
 
