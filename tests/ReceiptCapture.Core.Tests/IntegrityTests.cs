@@ -13,6 +13,10 @@ public class IntegrityTests
         File.WriteAllText(Path.Combine(folder, "same.txt"), "same");
         File.WriteAllText(Path.Combine(folder, "sub", "edit.txt"), "before");
         File.WriteAllText(Path.Combine(folder, "gone.txt"), "gone");
+        // A link to a folder elsewhere is not followed, so its files are not part of the matter.
+        var elsewhere = Directory.CreateDirectory(temp.File("elsewhere")).FullName;
+        File.WriteAllText(Path.Combine(elsewhere, "other.txt"), "other");
+        Directory.CreateSymbolicLink(Path.Combine(folder, "link"), elsewhere);
 
         var manifest = IntegrityChecker.Create(folder, "tests", "me", DateTimeOffset.Now);
         var saved = temp.File("manifest.json");
