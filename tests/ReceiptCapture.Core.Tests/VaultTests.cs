@@ -5,13 +5,16 @@ namespace ReceiptCapture.Core.Tests;
 
 public class VaultTests
 {
-    [Fact]
-    public void A_file_sealed_and_opened_again_is_the_same_and_the_plain_file_stays()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1 << 20)]
+    [InlineData((1 << 20) * 2 + 123)]
+    public void A_file_sealed_and_opened_again_is_the_same_and_the_plain_file_stays(int size)
     {
         using var temp = new TempFolder();
         var plain = temp.File("audio.wav");
-        // Over two chunks, so the chunk chaining is exercised.
-        var content = new byte[(1 << 20) * 2 + 123];
+        // Empty, exactly one chunk, and over two chunks, so each way the last chunk ends is seen.
+        var content = new byte[size];
         new Random(1).NextBytes(content);
         File.WriteAllBytes(plain, content);
         var vault = FixedKey.Vault();
