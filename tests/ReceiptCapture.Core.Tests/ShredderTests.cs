@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using ReceiptCapture.Core.Security;
 
 namespace ReceiptCapture.Core.Tests;
@@ -15,6 +16,9 @@ public class ShredderTests
         var single = temp.File("single.txt");
         File.WriteAllText(single, "secret three");
         File.SetAttributes(single, FileAttributes.ReadOnly);
+        // A second name for the same data: a plain delete would leave the secret readable there.
+        var witness = temp.File("witness");
+        Assert.Equal(0, link(Path.Combine(folder, "a.txt"), witness));
         var outside = Directory.CreateDirectory(temp.File("keep")).FullName;
         File.WriteAllText(Path.Combine(outside, "kept.txt"), "keep me");
         Directory.CreateSymbolicLink(Path.Combine(folder, "link"), outside);
@@ -29,6 +33,7 @@ public class ShredderTests
         Assert.False(Directory.Exists(folder));
         Assert.False(File.Exists(single));
         Assert.Equal("keep me", File.ReadAllText(Path.Combine(outside, "kept.txt")));
+        Assert.DoesNotContain("secret", File.ReadAllText(witness));
         Assert.Equal(new ShredProgress(0, 3, null), reports[0]);
         Assert.Equal(4, reports.Count);
     }
@@ -67,6 +72,9 @@ public class ShredderTests
         Assert.False(File.Exists(first));
         Assert.Equal("two", File.ReadAllText(second));
     }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int link(string existing, string newName);
 
     /// <summary>Reports at once on the calling thread, unlike Progress&lt;T&gt;.</summary>
     private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
