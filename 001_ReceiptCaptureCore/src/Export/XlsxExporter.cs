@@ -35,20 +35,18 @@ public static class XlsxExporter
 
         using var file = new FileStream(path, FileMode.Create, FileAccess.Write);
         using var zip = new ZipArchive(file, ZipArchiveMode.Create);
-        Add(zip, "[Content_Types].xml", new XElement(XNamespace.Get("http://schemas.openxmlformats.org/package/2006/content-types") + "Types",
-            Default("rels", "application/vnd.openxmlformats-package.relationships+xml"),
-            Default("xml", "application/xml"),
-            Override("/xl/workbook.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"),
-            Override("/xl/worksheets/sheet1.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"),
-            Override("/xl/styles.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml")));
-        Add(zip, "_rels/.rels", Relationships(("rId1", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument", "xl/workbook.xml")));
-        Add(zip, "xl/_rels/workbook.xml.rels", Relationships(
+        OpenXmlParts.AddContentTypes(zip,
+            ("/xl/workbook.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"),
+            ("/xl/worksheets/sheet1.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"),
+            ("/xl/styles.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"));
+        OpenXmlParts.AddRelationships(zip, "_rels/.rels", ("rId1", OpenXmlParts.OfficeDocument, "xl/workbook.xml"));
+        OpenXmlParts.AddRelationships(zip, "xl/_rels/workbook.xml.rels",
             ("rId1", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet", "worksheets/sheet1.xml"),
-            ("rId2", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles", "styles.xml")));
-        Add(zip, "xl/workbook.xml", new XElement(S + "workbook", new XAttribute(XNamespace.Xmlns + "r", R),
+            ("rId2", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles", "styles.xml"));
+        OpenXmlParts.Add(zip, "xl/workbook.xml", new XElement(S + "workbook", new XAttribute(XNamespace.Xmlns + "r", R),
             new XElement(S + "sheets", new XElement(S + "sheet", new XAttribute("name", "Receipts"), new XAttribute("sheetId", 1), new XAttribute(R + "id", "rId1")))));
         // Style 1 shows a date, style 2 an amount with two decimals (built-in formats 14 and 4).
-        Add(zip, "xl/styles.xml", new XElement(S + "styleSheet",
+        OpenXmlParts.Add(zip, "xl/styles.xml", new XElement(S + "styleSheet",
             new XElement(S + "fonts", new XAttribute("count", 1), new XElement(S + "font")),
             new XElement(S + "fills", new XAttribute("count", 1), new XElement(S + "fill")),
             new XElement(S + "borders", new XAttribute("count", 1), new XElement(S + "border")),
@@ -56,7 +54,7 @@ public static class XlsxExporter
                 new XElement(S + "xf", new XAttribute("numFmtId", 0)),
                 new XElement(S + "xf", new XAttribute("numFmtId", 14), new XAttribute("applyNumberFormat", 1)),
                 new XElement(S + "xf", new XAttribute("numFmtId", 4), new XAttribute("applyNumberFormat", 1)))));
-        Add(zip, "xl/worksheets/sheet1.xml", new XElement(S + "worksheet", new XElement(S + "sheetData", sheetRows)));
+        OpenXmlParts.Add(zip, "xl/worksheets/sheet1.xml", new XElement(S + "worksheet", new XElement(S + "sheetData", sheetRows)));
     }
 
     private static XElement Row(int number, params XElement[] cells)
@@ -70,23 +68,4 @@ public static class XlsxExporter
         new XElement(S + "is", new XElement(S + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), value)));
 
     private static XElement Number(string value, int style) => new(S + "c", new XAttribute("s", style), new XElement(S + "v", value));
-
-    private static XElement Default(string extension, string type) =>
-        new(XNamespace.Get("http://schemas.openxmlformats.org/package/2006/content-types") + "Default", new XAttribute("Extension", extension), new XAttribute("ContentType", type));
-
-    private static XElement Override(string part, string type) =>
-        new(XNamespace.Get("http://schemas.openxmlformats.org/package/2006/content-types") + "Override", new XAttribute("PartName", part), new XAttribute("ContentType", type));
-
-    private static XElement Relationships(params (string Id, string Type, string Target)[] items)
-    {
-        XNamespace p = "http://schemas.openxmlformats.org/package/2006/relationships";
-        return new XElement(p + "Relationships", items.Select(i =>
-            new XElement(p + "Relationship", new XAttribute("Id", i.Id), new XAttribute("Type", i.Type), new XAttribute("Target", i.Target))));
-    }
-
-    private static void Add(ZipArchive zip, string name, XElement root)
-    {
-        using var stream = zip.CreateEntry(name).Open();
-        new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), root).Save(stream);
-    }
 }

@@ -32,18 +32,10 @@ public static class TranscriptDocx
 
         using var file = new FileStream(path, FileMode.Create, FileAccess.Write);
         using var zip = new ZipArchive(file, ZipArchiveMode.Create);
-        XNamespace types = "http://schemas.openxmlformats.org/package/2006/content-types";
-        Add(zip, "[Content_Types].xml", new XElement(types + "Types",
-            new XElement(types + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
-            new XElement(types + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
-            new XElement(types + "Override", new XAttribute("PartName", "/word/document.xml"),
-                new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"))));
-        XNamespace rels = "http://schemas.openxmlformats.org/package/2006/relationships";
-        Add(zip, "_rels/.rels", new XElement(rels + "Relationships",
-            new XElement(rels + "Relationship", new XAttribute("Id", "rId1"),
-                new XAttribute("Type", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument"),
-                new XAttribute("Target", "word/document.xml"))));
-        Add(zip, "word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), body));
+        OpenXmlParts.AddContentTypes(zip,
+            ("/word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"));
+        OpenXmlParts.AddRelationships(zip, "_rels/.rels", ("rId1", OpenXmlParts.OfficeDocument, "word/document.xml"));
+        OpenXmlParts.Add(zip, "word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), body));
     }
 
     private static XElement Paragraph(string text, bool bold = false, int size = 0)
@@ -53,11 +45,5 @@ public static class TranscriptDocx
         if (size > 0) properties.Add(new XElement(W + "sz", new XAttribute(W + "val", size)));
         return new XElement(W + "p", new XElement(W + "r", properties,
             new XElement(W + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), text)));
-    }
-
-    private static void Add(ZipArchive zip, string name, XElement root)
-    {
-        using var stream = zip.CreateEntry(name).Open();
-        new XDocument(new XDeclaration("1.0", "UTF-8", "yes"), root).Save(stream);
     }
 }
