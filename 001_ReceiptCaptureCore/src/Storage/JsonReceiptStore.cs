@@ -51,12 +51,9 @@ public sealed class JsonReceiptStore : IReceiptStore
         return receipts;
     }
 
-    public void Save(IEnumerable<Receipt> receipts)
-    {
-        var directory = Path.GetDirectoryName(Path.GetFullPath(_path));
-        if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
+    /// <summary>Vault.WriteText creates the folder and replaces the file only once it is whole.</summary>
+    public void Save(IEnumerable<Receipt> receipts) =>
         Vault.WriteText(_vault, _path, JsonSerializer.Serialize(receipts.ToList(), Options));
-    }
 
     /// <summary>Moves the unreadable file to a dated name beside it and returns that name.</summary>
     private string SetAside()
