@@ -39,15 +39,20 @@ public class ShredderTests
     }
 
     [Fact]
-    public void The_guard_refuses_a_drive_root_and_main_folders_but_allows_files_inside()
+    public void The_guard_refuses_a_drive_root_main_folders_and_what_holds_them_but_allows_files_inside()
     {
         var root = Path.GetPathRoot(Path.GetTempPath())!;
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        // The folder above the profile, or above the shared data folder where the profile sits at the root.
+        var holder = Path.GetDirectoryName(home)!;
+        if (holder == root)
+            holder = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData))!;
 
         Assert.NotNull(ShredGuard.Default.Check(root));
         Assert.NotNull(ShredGuard.Default.Check(home + Path.DirectorySeparatorChar));
         Assert.NotNull(ShredGuard.Default.Check(Path.Combine(home, "Downloads")));
         Assert.Null(ShredGuard.Default.Check(Path.Combine(home, "Downloads", "old.pdf")));
+        Assert.StartsWith("That folder holds", ShredGuard.Default.Check(holder));
 
         var result = FileShredder.Shred(new[] { root }, new ShredOptions(), ShredGuard.Default, null, CancellationToken.None);
         Assert.Equal(root, Assert.Single(result.Failures).Path);

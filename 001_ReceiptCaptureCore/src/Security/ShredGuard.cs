@@ -1,7 +1,8 @@
 /*
  * Keeps the shredder away from places whose loss would break the computer or wipe out a person's
  * work at one stroke: a drive's root, the Windows and program folders, and the user's profile and
- * main folders. Those are refused as a whole; the files and folders inside them may be shredded.
+ * main folders. Those are refused as a whole, and so is any folder that holds one of them; the files
+ * and folders inside them may be shredded.
  */
 namespace ReceiptCapture.Core.Security;
 
@@ -31,6 +32,10 @@ public sealed class ShredGuard
         foreach (var (folder, reason) in _protected)
             if (string.Equals(folder, path, StringComparison.OrdinalIgnoreCase))
                 return reason;
+        // A folder above a protected one, such as the one that holds the profile, would take it along.
+        foreach (var (folder, _) in _protected)
+            if (folder.StartsWith(path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                return $"That folder holds {folder}, which may not be shredded. Shred the files or folders beside it instead.";
         return null;
     }
 

@@ -81,8 +81,10 @@ namespace ReceiptCapture.Services
                 }
 
                 Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+                // PDFsharp refuses any use of a document once it is saved, so the count comes first.
+                int pageCount = merged.PageCount;
                 merged.Save(outputPath);
-                return merged.PageCount;
+                return pageCount;
             }
             finally
             {
@@ -355,12 +357,13 @@ namespace ReceiptCapture.Services
 
             string output = UniquePath(outputFolder,
                 Path.GetFileNameWithoutExtension(input) + " (compressed).pdf");
+            // Counted before the save, since PDFsharp refuses any use of a saved document.
+            int pageCount = document.PageCount;
             document.Save(output);
 
             long after = new FileInfo(output).Length;
 
             // Keep the result only if it is smaller and reads back with every page.
-            int pageCount = document.PageCount;
             // A larger result is dropped: 2,000,000 bytes before and 2,100,000 after deletes the
             // output and returns no path.
             bool good = after < before;

@@ -1107,11 +1107,14 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
     private void OnMeetingChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Only Title and Notes are tracked. Duration and status changes are saved directly by
-        // OnTick and StopRecording.
+        // OnTick and StopRecording. The meeting being recorded waits for the timer's save; any
+        // other is saved at once, since no timer runs for it and nothing else would write it.
         if (sender is Meeting meeting && (e.PropertyName == nameof(Meeting.Title)
                                           || e.PropertyName == nameof(Meeting.Notes)))
         {
             _dirty.Add(meeting);
+            if (meeting != _active)
+                SaveNow(meeting);
         }
     }
 
