@@ -66,4 +66,17 @@ public class ComplianceAndRedactionTests
         Assert.True(region.X <= ssnBox.X && region.X + region.Width >= ssnBox.X + ssnBox.Width);
         Assert.True(region.X + region.Width < words[2].X);
     }
+
+    [Fact]
+    public void A_custom_term_keeps_a_longer_address_around_it_and_takes_an_equal_span_from_another_kind()
+    {
+        var text = "Ship to 123 Main Street, Springfield, IL 62704 or mail jane@example.com";
+
+        var matches = SensitiveDataFinder.Find(text, new FindOptions { CustomTerms = new[] { "Springfield", "jane@example.com" } });
+
+        var address = Assert.Single(matches, m => m.Kind == SensitiveKind.Address);
+        Assert.Equal("123 Main Street, Springfield, IL 62704", text.Substring(address.Start, address.Length));
+        Assert.Equal(2, matches.Count(m => m.Kind == SensitiveKind.CustomTerm));
+        Assert.DoesNotContain(matches, m => m.Kind == SensitiveKind.Email);
+    }
 }

@@ -9,8 +9,8 @@
  * enabled recognisers in a fixed order, many keeping only the labelled value group "n" or passing
  * digits through a checksum or range test, then adds the reviewer's custom terms and any
  * caller-supplied matches. All the built-in patterns are static and built once; only custom-term
- * patterns are built per call. A final pass drops overlapping spans, preferring kinds that come
- * first in SensitiveKind, and returns the rest sorted by position.
+ * patterns are built per call. A final pass drops spans that lie wholly inside one already kept,
+ * preferring kinds that come first in SensitiveKind, and returns the rest sorted by position.
  */
 using System;
 using System.Collections.Generic;
@@ -765,15 +765,15 @@ public static class SensitiveDataFinder
         if (extraMatches != null)
             all.AddRange(extraMatches);
 
-        // Resolve overlaps: taking matches by kind, then by position, drop any that overlaps
-        // a match already kept.
+        // Resolve overlaps: taking matches by kind, then by position, drop any that lies wholly
+        // inside a match already kept.
         var resolved = new List<SensitiveMatch>();
-        // Sorting by Kind follows the enum's numeric order, so an earlier kind beats any later
-        // kind it overlaps, however long either span is; within a kind the earlier start wins, and
-        // for equal starts the stable sort keeps insertion order. Spans that only touch, one's End
-        // equal to the other's Start, do not count as overlapping.
+        // Sorting by Kind follows the enum's numeric order, so equal spans go to the earlier kind;
+        // within a kind the earlier start wins, and for equal starts the stable sort keeps
+        // insertion order. A match that only partly overlaps a kept one is kept as well, so a
+        // short custom term cannot drop the rest of a longer address around it.
         foreach (var m in all.OrderBy(x => x.Kind).ThenBy(x => x.Start))
-            if (!resolved.Any(a => m.Start < a.End && a.Start < m.End))
+            if (!resolved.Any(a => a.Start <= m.Start && m.End <= a.End))
                 resolved.Add(m);
         // Resolution ran in kind order, so a final sort by Start gives the caller positional
         // order.
