@@ -5,7 +5,7 @@ namespace ReceiptCapture.Core.Tests;
 public class IntegrityTests
 {
     [Fact]
-    public void A_manifest_then_a_check_names_the_changed_missing_and_added_files()
+    public void A_manifest_then_a_check_names_the_changed_missing_and_added_files_and_a_hand_edit_stays_caught()
     {
         using var temp = new TempFolder();
         var folder = Directory.CreateDirectory(temp.File("matter")).FullName;
@@ -33,5 +33,12 @@ public class IntegrityTests
         Assert.Equal(VerifyStatus.Changed, result.Items.Single(i => i.Path == "sub/edit.txt").Status);
         Assert.Equal(VerifyStatus.Missing, result.Items.Single(i => i.Path == "gone.txt").Status);
         Assert.Equal(VerifyStatus.Added, result.Items.Single(i => i.Path == "new.txt").Status);
+
+        // A list edited by hand stays caught after a check is recorded in its custody log.
+        File.WriteAllText(saved, File.ReadAllText(saved).Replace("same.txt", "swapped.txt"));
+        var reloaded = IntegrityManifest.Load(saved);
+        reloaded.AddEvent(DateTimeOffset.Now, "me", "Checked", "after the edit");
+        reloaded.Save(saved);
+        Assert.False(IntegrityManifest.Load(saved).FingerprintIsIntact);
     }
 }

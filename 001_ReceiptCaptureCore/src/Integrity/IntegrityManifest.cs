@@ -73,8 +73,8 @@ public sealed class IntegrityManifest
     /// rewritten while they weren't looking.
     /// </summary>
     /// <remarks>
-    /// Written by the program when the list is saved. <see cref="ToJson"/> will not
-    /// write this out wrong: it recomputes.
+    /// Set by IntegrityChecker.Create when the list is made. <see cref="ToJson"/> writes it as
+    /// held and never recomputes it, so a list edited by hand stays caught after a later save.
     /// </remarks>
     public string Fingerprint { get; set; } = "";
 
@@ -121,11 +121,7 @@ public sealed class IntegrityManifest
     public void AddEvent(DateTimeOffset at, string by, string action, string detail)
         => Events.Add(new CustodyEvent(at, by, action, detail));
 
-    public string ToJson()
-    {
-        Fingerprint = ComputeFingerprint();
-        return JsonSerializer.Serialize(this, Json);
-    }
+    public string ToJson() => JsonSerializer.Serialize(this, Json);
 
     public void Save(string path) => File.WriteAllText(path, ToJson(), new UTF8Encoding(false));
 
