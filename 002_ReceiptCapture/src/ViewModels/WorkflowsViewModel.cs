@@ -219,9 +219,11 @@ namespace ReceiptCapture.ViewModels
         private void OnQueueChanged() => OnUi(() =>
         {
             var n = _engine.QueueLength;
-            // Status changes only while files are queued; when the queue empties, the last message
-            // stays.
+            // When the queue empties, a waiting count gives way, since a file already checked ends
+            // with no result to replace it; a file result or notice that came after it stays.
             if (n > 0) Status = $"{n} file(s) waiting to be checked…";
+            else if (Status.EndsWith(" waiting to be checked…", StringComparison.Ordinal))
+                Status = "No files are waiting to be checked.";
         });
 
         private static void OnUi(Action action)
