@@ -26,6 +26,10 @@ public class ComplianceAndRedactionTests
         var card = Assert.Single(result.Findings!, f => f.Kind == SensitiveKind.CreditCard);
         Assert.Contains("(Visa)", card.Description);
         Assert.Equal("Page 1, line 2", card.Location);
+
+        // A user name and password before a link's host are no part of the excerpt.
+        var link = ComplianceScanner.ScanPageTexts("a.txt", null, new[] { "See https://jane:hunter2@files.example.com/q1" }, ComplianceProfiles.Hipaa);
+        Assert.Equal("https://files.example.com/…", Assert.Single(link.Findings!, f => f.Kind == SensitiveKind.Url).MaskedValue);
     }
 
     [Theory]

@@ -10,7 +10,7 @@ public class HiddenContentTests
     {
         using var temp = new TempFolder();
         var source = temp.File("letter.docx");
-        TestDocs.Docx(source, new[] { "Dear client" }, comment: "Settle for less", author: "Jane Reviewer");
+        TestDocs.Docx(source, new[] { "Dear client" }, comment: "Settle for less", author: "Jane Reviewer", chart: true);
 
         var before = HiddenContentInspector.Inspect(source);
         var copy = temp.File("clean/letter.docx");
@@ -21,6 +21,12 @@ public class HiddenContentTests
         Assert.Contains(before.Texts, t => t.Text == "Settle for less");
         Assert.True(after.WasChecked);
         Assert.DoesNotContain(after.Items, i => i.Category is HiddenCategory.Comments or HiddenCategory.DocumentProperties);
+
+        // The chart's data workbook goes with the attachments, and so does the chart's link to it.
+        using var cleaned = System.IO.Compression.ZipFile.OpenRead(copy);
+        Assert.Null(cleaned.GetEntry("word/embeddings/Sheet1.xlsx"));
+        using var chart = new StreamReader(cleaned.GetEntry("word/charts/chart1.xml")!.Open());
+        Assert.DoesNotContain("externalData", chart.ReadToEnd());
     }
 
     [Fact]

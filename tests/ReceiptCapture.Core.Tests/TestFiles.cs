@@ -33,8 +33,11 @@ public static class TestDocs
 {
     private const string W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
-    /// <summary>A .docx whose body holds the paragraphs, with an optional comment and author.</summary>
-    public static void Docx(string path, IEnumerable<string> paragraphs, string? comment = null, string? author = null)
+    /// <summary>
+    /// A .docx whose body holds the paragraphs, with an optional comment and author, and when asked
+    /// a chart whose data workbook is an embedded part.
+    /// </summary>
+    public static void Docx(string path, IEnumerable<string> paragraphs, string? comment = null, string? author = null, bool chart = false)
     {
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         void Add(string name, string xml)
@@ -51,6 +54,12 @@ public static class TestDocs
         if (author is not null)
             Add("docProps/core.xml", "<?xml version=\"1.0\"?><cp:coreProperties xmlns:cp=\"http://schemas.openxmlformats.org/package/2006/metadata/core-properties\" " +
                 $"xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><dc:creator>{author}</dc:creator></cp:coreProperties>");
+        if (!chart) return;
+        Add("word/charts/chart1.xml", "<?xml version=\"1.0\"?><c:chartSpace xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\" " +
+            "xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><c:externalData r:id=\"rId1\"/></c:chartSpace>");
+        Add("word/charts/_rels/chart1.xml.rels", "<?xml version=\"1.0\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
+            "<Relationship Id=\"rId1\" Type=\"package\" Target=\"../embeddings/Sheet1.xlsx\"/></Relationships>");
+        Add("word/embeddings/Sheet1.xlsx", "figures");
     }
 
     /// <summary>

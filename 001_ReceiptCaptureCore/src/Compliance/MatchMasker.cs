@@ -1,9 +1,9 @@
 /*
  * Masks a finding's value by its kind before it becomes a report excerpt, and masks file names for
  * display. Card and labelled identifier numbers keep their last four characters, and emails keep
- * their domain. URLs keep only the scheme and host, and IPv4 addresses keep their first two
- * octets. Some kinds become fixed text, and all other kinds have every letter and digit turned
- * into a dot while punctuation and spaces stay.
+ * their domain. URLs keep only the scheme and host, without any user name or password, and IPv4
+ * addresses keep their first two octets. Some kinds become fixed text, and all other kinds have
+ * every letter and digit turned into a dot while punctuation and spaces stay.
  */
 using ReceiptCapture.Core.Redaction;
 
@@ -117,7 +117,7 @@ public static class MatchMasker
     }
 
     /// <summary>
-    /// Keeps only the scheme and the host; any path, query or fragment is cut off.
+    /// Keeps only the scheme and the host; any user name, password, path, query or fragment is cut off.
     /// </summary>
     private static string MaskUrl(string value)
     {
@@ -132,6 +132,9 @@ public static class MatchMasker
 
         var pathStart = rest.IndexOfAny(['/', '?', '#']);
         var host = pathStart < 0 ? rest : rest[..pathStart];
+        // A user name and password written before the host ("user:secret@host") are not part of
+        // the host and are dropped with the path.
+        host = host[(host.LastIndexOf('@') + 1)..];
         return pathStart >= 0 ? $"{protocol}{host}/…" : $"{protocol}{host}";
     }
 

@@ -3,7 +3,8 @@
  * options. Every entry is read into memory first. The set of parts to remove is decided from their
  * names alone, and then each .rels part is scanned for relationship ids whose targets fall in that
  * set, keyed by the part that owns them. A second pass skips removed parts and their own .rels,
- * rewrites body parts, property parts, the content-types list and the remaining .rels, and adds up
+ * rewrites body parts, property parts, the content-types list and the remaining .rels, drops the
+ * elements that point at a removed part from any other part (a chart's data link), and adds up
  * what it took out in shared counters. Those tallies become the sentences returned in the result,
  * and the kept parts are written to a new archive.
  */
@@ -124,6 +125,13 @@ public static class DocxCleaner
                 // This filters against the same removed set used for the dead ids. The ids dropped
                 // here are therefore the ones whose objects CleanBodyPart removes.
                 newData = DropRelationships(data, SourcePartOf(name), removed);
+            }
+            else if (deadRelIdsBySource.TryGetValue(name, out var deadInOtherPart))
+            {
+                // A part outside the text can point at a dropped part too, such as a chart whose
+                // data workbook sat under word/embeddings/. Its elements that carry a dead id go,
+                // or the saved package holds a dangling reference.
+                newData = DropDeadReferences(data, deadInOtherPart);
             }
 
             kept.Add((name, newData));
@@ -402,6 +410,22 @@ public static class DocxCleaner
             .ToList();
         if (rels.Count == 0) return data;
         foreach (var r in rels) r.Remove();
+        return Serialize(doc);
+    }
+
+    /// <summary>
+    /// Removes every element that carries one of the dead relationship ids in an r: attribute. A
+    /// chart keeps its cached figures when its external-data link goes.
+    /// </summary>
+    private static byte[] DropDeadReferences(byte[] data, HashSet<string> deadRelIds)
+    {
+        XDocument doc;
+        try { doc = Parse(data); } catch (XmlException) { return data; }
+        var dangling = doc.Descendants()
+            .Where(e => e.Attributes().Any(a => a.Name.Namespace == R && deadRelIds.Contains(a.Value)))
+            .ToList();
+        if (dangling.Count == 0) return data;
+        foreach (var e in dangling) e.Remove();
         return Serialize(doc);
     }
 
