@@ -11,6 +11,8 @@ public class IntegrityTests
         var folder = Directory.CreateDirectory(temp.File("matter")).FullName;
         Directory.CreateDirectory(Path.Combine(folder, "sub"));
         File.WriteAllText(Path.Combine(folder, "same.txt"), "same");
+        // A case-sensitive folder holds a second name that differs only in case.
+        File.WriteAllText(Path.Combine(folder, "Same.txt"), "other");
         File.WriteAllText(Path.Combine(folder, "sub", "edit.txt"), "before");
         File.WriteAllText(Path.Combine(folder, "gone.txt"), "gone");
         // A link to a folder elsewhere is not followed, so its files are not part of the matter.
@@ -27,9 +29,10 @@ public class IntegrityTests
         File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
         var result = IntegrityChecker.Verify(IntegrityManifest.Load(saved), folder);
 
-        Assert.Equal(3, manifest.FileCount);
+        Assert.Equal(4, manifest.FileCount);
         Assert.False(result.AllGood);
         Assert.Equal(VerifyStatus.Matches, result.Items.Single(i => i.Path == "same.txt").Status);
+        Assert.Equal(VerifyStatus.Matches, result.Items.Single(i => i.Path == "Same.txt").Status);
         Assert.Equal(VerifyStatus.Changed, result.Items.Single(i => i.Path == "sub/edit.txt").Status);
         Assert.Equal(VerifyStatus.Missing, result.Items.Single(i => i.Path == "gone.txt").Status);
         Assert.Equal(VerifyStatus.Added, result.Items.Single(i => i.Path == "new.txt").Status);

@@ -8,7 +8,7 @@ public class ParsingAndComparisonTests
     [Fact]
     public void Receipt_text_gives_vendor_date_total_tax_and_category()
     {
-        var text = "STAPLES\n123 Main St\n03/14/2026\nPaper 12.00\nSubtotal 12.00\nTax 0.99\nTotal 12.99\n";
+        var text = "STAPLES\n123 Main St\n03/14/2026\nPaper 12.00\nSubtotal 12.00\nTax 0.99\nTotal 12.99\nVisa 12.99\nBalance Due 0.00\n";
 
         var parsed = ReceiptParser.Parse(text, new DateTime(2026, 6, 1));
 

@@ -71,8 +71,11 @@ public static class HiddenContentCleaner
             if (!options.PictureMetadata)
             {
                 // Deliberately left untouched: still write a copy, so "select all" works.
-                created = true;
-                File.WriteAllBytes(destination, original);
+                using (var copy = new FileStream(destination, FileMode.CreateNew, FileAccess.Write))
+                {
+                    created = true;
+                    copy.Write(original);
+                }
                 return new CleanResult(Array.Empty<string>());
             }
 

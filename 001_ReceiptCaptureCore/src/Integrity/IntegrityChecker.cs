@@ -111,9 +111,15 @@ public static class IntegrityChecker
         if (!Directory.Exists(folder))
             throw new DirectoryNotFoundException($"The folder {folder} doesn't exist.");
 
-        var onDisk = ListFiles(folder, exclude)
-            .ToDictionary(f => f.Relative, f => f, StringComparer.OrdinalIgnoreCase);
-        var recorded = manifest.Entries.ToDictionary(e => e.Path, e => e, StringComparer.OrdinalIgnoreCase);
+        // Names match regardless of case, as Windows treats them, unless the folder or the list
+        // holds two names that differ only in case, as a case-sensitive folder can: then each name
+        // is matched exactly, so each finds its own file.
+        var files = ListFiles(folder, exclude);
+        var comparer = files.DistinctBy(f => f.Relative, StringComparer.OrdinalIgnoreCase).Count() == files.Count
+            && manifest.Entries.DistinctBy(e => e.Path, StringComparer.OrdinalIgnoreCase).Count() == manifest.Entries.Count
+            ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
+        var onDisk = files.ToDictionary(f => f.Relative, f => f, comparer);
+        var recorded = manifest.Entries.ToDictionary(e => e.Path, e => e, comparer);
 
         var items = new List<VerifyItem>();
         var done = 0;

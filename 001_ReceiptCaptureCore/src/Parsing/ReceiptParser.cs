@@ -155,7 +155,9 @@ public static class ReceiptParser
             if (StrongTotalRx.IsMatch(line))
             {
                 decimal? v = AmountOnOrAfter(lines, i);
-                if (v != null) strong = v;                 // BALANCE/AMOUNT DUE: the last one wins
+                // BALANCE/AMOUNT DUE: the last one wins. A zero balance only says a paid
+                // receipt owes nothing, so it is not the total.
+                if (v is > 0) strong = v;
             }
             else if (TotalRx.IsMatch(line) && !NotATotalRx.IsMatch(line))
             {

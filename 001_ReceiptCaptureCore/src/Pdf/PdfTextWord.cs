@@ -1,5 +1,5 @@
 namespace ReceiptCapture.Core.Pdf;
 
 /// <summary>One word of a source PDF's text layer: the text it draws and its axis-aligned
-/// pixel-space box (top-left origin, in the same JPEG space as <see cref="PdfPageImage"/>).</summary>
+/// box in page points (top-left origin, on the same page as <see cref="PdfPageImage"/>).</summary>
 public sealed record PdfTextWord(string Text, double Left, double Top, double Width, double Height);

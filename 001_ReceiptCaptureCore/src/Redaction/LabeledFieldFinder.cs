@@ -237,6 +237,7 @@ public static class LabeledFieldFinder
             // Widens the label's right edge over following same-row words that contain letters or
             // parentheses, such as a trailing "(SSN)". It stops at a word with neither, a word
             // that lies left of the edge, or a gap over 1.5 label heights.
+            var labelEnd = anchorLast;
             for (var k = anchorLast + 1; k < words.Count; k++)
             {
                 if (Math.Abs(words[k].Y + words[k].Height / 2 - cy) > 0.6 * height) break;
@@ -244,7 +245,11 @@ public static class LabeledFieldFinder
                 if (Gap(words[k - 1], words[k]) > 1.5 * height) break;
                 if (!words[k].Text.Any(ch => char.IsLetter(ch) || ch is '(' or ')')) break;   // only more label widens it
                 right = Math.Max(right, words[k].X + words[k].Width);
+                labelEnd = k;
             }
+            // The label's words, and those the edge widened over, start no label of their own, so
+            // a trailing "(SSN)" gives no second box over the same field.
+            first = labelEnd;
 
             // The box spans the label's left edge to 0.6 of the label width past its right edge,
             // and from 0.6 to 2.5 label heights below the label centre. For a label from x 100 to
