@@ -155,7 +155,17 @@ public sealed class MeetingRecorder : IDisposable
             // Devices start only once the writer and buffers exist, and the pump starts last so
             // the fields it copies are already set.
             _mic.StartRecording();
-            _computer?.StartRecording();
+            try { _computer?.StartRecording(); }
+            catch (Exception)
+            {
+                // Loopback that was built but refuses to start (security software can block it)
+                // falls back to the microphone alone, as above. Its input to the mixer is left
+                // in place and reads as silence.
+                _computer?.Dispose();
+                _computer = null;
+                _computerMeter = null;
+                ComputerAudioActive = false;
+            }
 
             _pump = new Thread(PumpLoop) { IsBackground = true, Name = "MeetingRecorder" };
             _pump.Start();
@@ -413,8 +423,13 @@ public sealed class MeetingRecorder : IDisposable
 
     private void Cleanup()
     {
-        // Cleanup doesn't dispose the writer, because the pump owns that; it only drops references
-        // and disposes the capture devices.
+        // Cleanup doesn't dispose the writer once a pump owns it; it only drops references and
+        // disposes the capture devices. A Start that failed before the pump began leaves the
+        // writer to be closed here, or the WAV file would stay open and locked.
+        if (_pump == null)
+        {
+            try { _writer?.Dispose(); } catch { }
+        }
         _pump = null;
         _mixer = null;
         _writer = null;

@@ -114,6 +114,9 @@ namespace ReceiptCapture.Services
             // than an empty string.
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
 
+            // Set once this run has made the file, so a failure before that (the name taken, or
+            // a cancel before the write started) deletes nothing that was already there.
+            var created = false;
             try
             {
                 // The token only stops the write from starting; once ImagePdfWriter.Write runs, it
@@ -124,13 +127,14 @@ namespace ReceiptCapture.Services
                     // the destination.
                     using var stream = new FileStream(destination,
                         FileMode.CreateNew, FileAccess.Write);
+                    created = true;
                     ImagePdfWriter.Write(stream, images);
                 }, cancel);
             }
             catch
             {
                 // A partial PDF left behind would look like a result.
-                try { if (File.Exists(destination)) File.Delete(destination); }
+                try { if (created && File.Exists(destination)) File.Delete(destination); }
                 catch (IOException) { }
                 throw;
             }

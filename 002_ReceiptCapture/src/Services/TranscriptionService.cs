@@ -46,7 +46,8 @@ public sealed class TranscriptionService
         {
             return await TranscribeCoreAsync(modelPath, wavPath, progress, cancellation);
         }
-        catch (Exception ex) when (IsEngineProblem(ex))
+        // A WAV that is gone is no engine problem, so its own error passes unchanged.
+        catch (Exception ex) when (IsEngineProblem(ex) && File.Exists(wavPath))
         {
             // The WAV was captured fine, so don't leave the staff with a bare
             // DllNotFoundException — say which engine file is the problem.

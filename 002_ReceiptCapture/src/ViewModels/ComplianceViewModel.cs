@@ -790,12 +790,15 @@ public sealed class ComplianceViewModel : ObservableObject
 
         // Makes sure the destination folder exists before writing.
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
+        // Set once this copy has made the file, so a name taken in the meantime is left alone.
+        var created = false;
         try
         {
             await Task.Run(() =>
             {
                 // CreateNew only ever creates a new file and fails if the path already exists.
                 using var stream = new FileStream(destination, FileMode.CreateNew, FileAccess.Write);
+                created = true;
                 ImagePdfWriter.Write(stream, images);
             });
         }
@@ -803,7 +806,7 @@ public sealed class ComplianceViewModel : ObservableObject
         {
             // A partly written copy is removed before the error goes on to CleanAsync; a failed
             // delete is ignored so the write error is the one reported.
-            try { if (File.Exists(destination)) File.Delete(destination); } catch (IOException) { }
+            try { if (created && File.Exists(destination)) File.Delete(destination); } catch (IOException) { }
             throw;
         }
     }

@@ -340,7 +340,8 @@ public sealed class DocumentsViewModel : ObservableObject
         // All tool commands are gated on !IsBusy, and RunAsync checks IsBusy again before it
         // starts.
         AddFilesCommand = new RelayCommand(async () => await AddFilesFromDialogAsync(), () => !IsBusy);
-        RemoveCommand = new RelayCommand(RemoveSelected, () => Selected is not null);
+        // Removing forgets the file's password, which a tool still running on it would need.
+        RemoveCommand = new RelayCommand(RemoveSelected, () => Selected is not null && !IsBusy);
         ClearCommand = new RelayCommand(() => Items.Clear(), () => Items.Count > 0 && !IsBusy);
         MoveUpCommand = new RelayCommand(() => Move(-1), () => Selected is not null);
         MoveDownCommand = new RelayCommand(() => Move(1), () => Selected is not null);

@@ -223,8 +223,12 @@ public sealed class WorkflowEditor : ObservableObject
     }
 
     /// <summary>
-    /// Only raises StateText. This serves callers that change Model.WatchEnabled directly, since
-    /// the WatchEnabled setter is otherwise the only source of that notification.
+    /// Raises WatchEnabled and StateText. This serves callers that change Model.WatchEnabled
+    /// directly, since the WatchEnabled setter is otherwise the only source of those notifications.
     /// </summary>
-    public void RefreshState() => OnPropertyChanged(nameof(StateText));
+    public void RefreshState()
+    {
+        OnPropertyChanged(nameof(WatchEnabled));
+        OnPropertyChanged(nameof(StateText));
+    }
 }

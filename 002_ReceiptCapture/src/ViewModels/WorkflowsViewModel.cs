@@ -213,6 +213,8 @@ namespace ReceiptCapture.ViewModels
         {
             // Notices have no file name and are never marked for review.
             Activity.Insert(0, new ActivityItem(DateTime.Now, workflow, "", text, false));
+            while (Activity.Count > MaxActivity)
+                Activity.RemoveAt(Activity.Count - 1);
             Status = $"{workflow}: {text}";
         });
 

@@ -295,6 +295,7 @@ public sealed class WorkflowEngine : IDisposable
             {
                 // This rebuilds the same key Enqueue used, so finally can release it.
                 var key = item.WorkflowId + "|" + item.Path;
+                var keyReleased = false;
                 try
                 {
                     var wf = Store.Workflows.FirstOrDefault(w => w.Id == item.WorkflowId);
@@ -310,6 +311,7 @@ public sealed class WorkflowEngine : IDisposable
                     // Settled: a genuine change to the folder gets through from here on - anything
                     // that happens while it is being processed joins the queue again.
                     _pending.TryRemove(key, out _);
+                    keyReleased = true;
                     // Removing the key before the run lets a new change to the same file queue a
                     // fresh item.
                     QueueChanged?.Invoke();
@@ -337,8 +339,9 @@ public sealed class WorkflowEngine : IDisposable
                 finally
                 {
                     // Runs on every path: skip, error, cancellation or success. After a settled
-                    // file the key is already gone, so this removal does nothing.
-                    _pending.TryRemove(key, out _);
+                    // file the key was released already and may now belong to a newer item for the
+                    // same file, which keeps it.
+                    if (!keyReleased) _pending.TryRemove(key, out _);
                     QueueChanged?.Invoke();
                 }
             }

@@ -57,7 +57,7 @@ public sealed class WorkflowStore
                 // timestamp suffix, so the next Save cannot overwrite it. If the rename fails, the
                 // app still starts with no workflows.
                 try { File.Move(file, file + ".unreadable-" + DateTime.Now.ToString("yyyyMMdd-HHmmss")); }
-                catch (IOException) { }
+                catch (Exception moveError) when (moveError is IOException or UnauthorizedAccessException) { }
                 Log("Could not read saved workflows: " + ex.Message);
                 Workflows = [];
             }
@@ -141,7 +141,10 @@ public sealed class WorkflowStore
             // The file is rewritten only when this id had a history to remove.
             if (_done.Remove(workflowId))
                 try { File.WriteAllText(AppPaths.WorkflowStateFile, JsonSerializer.Serialize(_done)); }
-                catch (IOException) { }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    Log("Could not save workflow state: " + ex.Message);
+                }
         }
     }
 
