@@ -49,7 +49,7 @@ public sealed class JsonMeetingStore
     public string FolderFor(Meeting meeting) => Path.Combine(_root, meeting.Id);
     public string AudioPathFor(Meeting meeting) => Path.Combine(FolderFor(meeting), meeting.AudioFileName);
 
-    /// <summary>Where a protected recording lives (AUDIO-2) — the plain file plus the <c>.aegis</c> suffix.</summary>
+    /// <summary>Where a protected recording lives — the plain file plus the <c>.aegis</c> suffix.</summary>
     public string SealedAudioPathFor(Meeting meeting) => AudioPathFor(meeting) + ".aegis";
 
     private string TranscriptPathFor(Meeting meeting) => Path.Combine(FolderFor(meeting), "transcript.json");
@@ -110,7 +110,7 @@ public sealed class JsonMeetingStore
     public bool AudioExists(Meeting meeting) =>
         File.Exists(AudioPathFor(meeting)) || File.Exists(SealedAudioPathFor(meeting));
 
-    /// <summary>Protects a finished recording in place (AUDIO-2): encrypts <c>audio.wav</c> to
+    /// <summary>Protects a finished recording in place: encrypts <c>audio.wav</c> to
     /// <c>audio.wav.aegis</c>, verifies it, then removes the plain file. Only called when the user has
     /// chosen to encrypt their data. Returns <c>true</c> if something was sealed — a meeting already
     /// sealed, or with no file on disk, is a harmless no-op.</summary>
@@ -175,7 +175,7 @@ public sealed class JsonMeetingStore
     }
 
     /// <summary>Copies the recording out as a plain WAV, whatever it is stored as — what export needs while
-    /// encryption is on (AUDIO-2), since the on-disk file is sealed and unplayable on its own.</summary>
+    /// encryption is on, since the on-disk file is sealed and unplayable on its own.</summary>
     public void ExportAudio(Meeting meeting, string destination)
     {
         var plain = AudioPathFor(meeting);

@@ -8,7 +8,7 @@ namespace ReceiptCapture.Core.Meetings;
 
 /// <summary>Who was talking over the course of a meeting, built while recording: a running peak level for
 /// each of the two capture streams — the microphone, and whatever is playing on the computer — per
-/// half-second window (D2).
+/// half-second window.
 ///
 /// This isn't a voice or face analysis of any kind. It only compares how loud each stream was at a given
 /// moment. The aim is pulling a "You" out of plain level comparisons so the most common speaker, on almost

@@ -7,14 +7,14 @@
  */
 namespace ReceiptCapture.Core.Meetings;
 
-/// <summary>What an automatic pass managed to do about labelling (D2).</summary>
+/// <summary>What an automatic pass managed to do about labelling.</summary>
 public sealed record AutoLabelResult(int Labeled, int Unclear);
 
 /// <summary>Applies "You" / "Other participants" guesses to a transcript from the captured speaker activity.
 ///
 /// Deliberately conservative: a label is only applied when one stream alone carried sound, or is clearly
 /// louder than the other. Anything ambiguous stays unlabelled, which is better than a wrong label — a wrong
-/// speaker label is worse than no label at all, because it looks authoritative (SPEC §7).</summary>
+/// speaker label is worse than no label at all, because it looks authoritative.</summary>
 public static class SpeakerActivityLabeler
 {
     public const string YouLabel = "You";

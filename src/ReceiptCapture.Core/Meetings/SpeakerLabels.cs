@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace ReceiptCapture.Core.Meetings;
 
-/// <summary>The vocabulary of speaker labels on a meeting transcript (SPEC §7 / D2).
+/// <summary>The vocabulary of speaker labels on a meeting transcript.
 ///
 /// A label is just the speaker's name, in plain words. The underlying
 /// data stays raw and replaceable: every change rewrites <see cref="Transcript.Segments"/>

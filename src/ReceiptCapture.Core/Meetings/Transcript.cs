@@ -9,7 +9,7 @@ namespace ReceiptCapture.Core.Meetings;
 public sealed record TranscriptSegment(double StartSeconds, double EndSeconds, string Text, string? Speaker = null);
 
 /// <summary>A meeting's transcript. Saved separately from the audio, and fully replaceable —
-/// nothing here is locked to the audio it was made from (D14).</summary>
+/// nothing here is locked to the audio it was made from.</summary>
 public sealed class Transcript
 {
     public List<TranscriptSegment> Segments { get; set; } = new();
