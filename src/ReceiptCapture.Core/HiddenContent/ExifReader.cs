@@ -3,7 +3,7 @@
  * header, reads IFD0 for the descriptive ASCII tags and the Exif and GPS sub-IFD pointers, then
  * visits those and the IFD that IFD0 links to next. All reads go through the local helpers U16 and
  * U32, which use the detected byte order and return 0 for positions outside the block, and
- * IfdEntry treats an offset of 0 as no IFD.
+ * VisitIfd treats an offset of 0 as no IFD.
  */
 using System.Buffers.Binary;
 
@@ -19,7 +19,7 @@ internal static class ExifReader
     /// <summary>
     /// Applies to every ASCII tag read by Str; a longer value is treated as absent.
     /// </summary>
-    private const int DeviceNameMaxLength = 2000; // longest ASCII tag value that is read
+    private const int MaxAsciiLength = 2000; // longest ASCII tag value that is read
 
     /// <summary>Parses a TIFF/Exif block, or returns null when it is not one.</summary>
     public static ExifInfo? Parse(ReadOnlySpan<byte> block) => ParseBytes(block.ToArray()); // copied so the local helpers can capture it
@@ -40,7 +40,7 @@ internal static class ExifReader
 
         // IFD0 is read first; its return value is the offset of the next IFD, used below for the
         // thumbnail check.
-        uint next = IfdEntry(U32(4), (tag, type, count, at) =>
+        uint next = VisitIfd(U32(4), (tag, type, count, at) =>
         {
             switch (tag)
             {
@@ -61,7 +61,7 @@ internal static class ExifReader
         // The Exif IFD: original capture date, camera owner, serial numbers and a user comment.
         if (exifIfd != 0)
         {
-            IfdEntry(exifIfd, (tag, type, count, at) =>
+            VisitIfd(exifIfd, (tag, type, count, at) =>
             {
                 switch (tag)
                 {
@@ -88,10 +88,10 @@ internal static class ExifReader
             });
         }
         // Only the presence of tag 2 or 4 is recorded; no values are read from the GPS IFD.
-        if (gpsIfd != 0) IfdEntry(gpsIfd, (tag, _, _, _) => { if (tag is 0x0002 or 0x0004) info.HasGps = true; });
+        if (gpsIfd != 0) VisitIfd(gpsIfd, (tag, _, _, _) => { if (tag is 0x0002 or 0x0004) info.HasGps = true; });
 
         // Thumbnail IFD: a second embedded picture.
-        if (next != 0) IfdEntry(next, (tag, _, _, _) => { if (tag == 0x0201) info.HasThumbnail = true; });
+        if (next != 0) VisitIfd(next, (tag, _, _, _) => { if (tag == 0x0201) info.HasThumbnail = true; });
 
         return info;
 
@@ -102,7 +102,7 @@ internal static class ExifReader
         // Visits up to 500 twelve-byte entries starting two bytes past offset; for an IFD at
         // offset 8, entry 1 starts at 22 and its value field at 30. Returns the next-IFD offset
         // that follows the entries, or 0 when an entry runs past the end.
-        uint IfdEntry(uint offset, Action<ushort, ushort, uint, int> entry)
+        uint VisitIfd(uint offset, Action<ushort, ushort, uint, int> entry)
         {
             if (offset == 0 || offset + 2 > tiff.Length) return 0;
             var count = Math.Min((int)U16((int)offset), 500);
@@ -118,7 +118,7 @@ internal static class ExifReader
 
         string? Str(ushort type, uint count, int valueAt) // ASCII tags (2)
         {
-            if (type != 2 || count == 0 || count > DeviceNameMaxLength) return null;
+            if (type != 2 || count == 0 || count > MaxAsciiLength) return null;
             // Example: a five-letter Make plus its NUL has count 6, more than four, so the string
             // is read at the offset held in the value field.
             var start = (int)(count <= 4 ? (uint)valueAt : U32(valueAt));

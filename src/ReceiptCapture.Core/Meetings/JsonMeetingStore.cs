@@ -119,17 +119,17 @@ public sealed class JsonMeetingStore
         if (_vault == null) return false;
         var plain = AudioPathFor(meeting);
         if (!File.Exists(plain)) return false;
-        var sealed_ = SealedAudioPathFor(meeting);
+        var sealedPath = SealedAudioPathFor(meeting);
         // The sealed copy is written beside the plain file, which is kept until Verify passes.
-        _vault.EncryptFile(plain, sealed_);
+        _vault.EncryptFile(plain, sealedPath);
         // Prove the sealed copy round-trips before deleting the only plain one: a bad write or a
         // vanished key must never turn into a lost recording.
-        try { _vault.Verify(sealed_); }
+        try { _vault.Verify(sealedPath); }
         catch (VaultException)
         {
             // Removing the failed sealed copy before rethrowing leaves only the plain file, as
             // before the call, so sealing can be tried again.
-            File.Delete(sealed_);
+            File.Delete(sealedPath);
             throw;
         }
         // Deletion comes last; if it fails after a good verify, both files remain, and
@@ -152,13 +152,13 @@ public sealed class JsonMeetingStore
             return plain;
         }
 
-        var sealed_ = SealedAudioPathFor(meeting);
+        var sealedPath = SealedAudioPathFor(meeting);
         // Without a vault, a sealed file is treated the same as a missing one.
-        if (_vault == null || !File.Exists(sealed_))
+        if (_vault == null || !File.Exists(sealedPath))
             throw new FileNotFoundException("The audio file for this meeting couldn't be found.");
         isTemporary = true;
         // The temp copy takes AudioFileName's extension, ".wav" for the default name.
-        return _vault.DecryptToTempFile(sealed_, tempDirectory, Path.GetExtension(meeting.AudioFileName));
+        return _vault.DecryptToTempFile(sealedPath, tempDirectory, Path.GetExtension(meeting.AudioFileName));
     }
 
     /// <summary>Removes a temp copy made by <see cref="OpenAudioForUse"/>. A plain file is the user's own
@@ -186,11 +186,11 @@ public sealed class JsonMeetingStore
             return;
         }
 
-        var sealed_ = SealedAudioPathFor(meeting);
-        if (_vault == null || !File.Exists(sealed_))
+        var sealedPath = SealedAudioPathFor(meeting);
+        if (_vault == null || !File.Exists(sealedPath))
             throw new FileNotFoundException("The audio file for this meeting couldn't be found.");
         // The sealed file stays as it is; only the destination receives decrypted audio.
-        _vault.DecryptFile(sealed_, destination);
+        _vault.DecryptFile(sealedPath, destination);
     }
 
     /// <summary>Reads every saved meeting, newest first. Half-finished recordings are marked

@@ -93,14 +93,14 @@ public static class SpeakerActivityLabeler
         mic /= span;
         computer /= span;
 
-        // These flags mean above the silence threshold, not louder than the other stream.
-        var micLouder = mic >= SilenceLevel;
-        var computerLouder = computer >= SilenceLevel;
-        if (!micLouder && !computerLouder) return null;   // both silent: leave it unlabelled
+        // A stream is heard when its level is at or above the silence threshold.
+        var micHeard = mic >= SilenceLevel;
+        var computerHeard = computer >= SilenceLevel;
+        if (!micHeard && !computerHeard) return null;   // both silent: leave it unlabelled
 
         // Only one stream carried sound over this stretch: that stream's side was talking.
-        if (micLouder && !computerLouder) return YouLabel;
-        if (computerLouder && !micLouder) return OthersLabel;
+        if (micHeard && !computerHeard) return YouLabel;
+        if (computerHeard && !micHeard) return OthersLabel;
 
         // Both carried sound: call it only when one is well ahead.
         if (mic >= computer * ClearlyLouder) return YouLabel;

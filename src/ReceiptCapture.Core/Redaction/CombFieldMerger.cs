@@ -35,7 +35,7 @@ public static class CombFieldMerger
         }
         // With one token or none, nothing can merge unless that token already holds four
         // characters, as a single border-separated word like "1|2|3|4" can.
-        if (tokens.Count < 2 && !tokens.Any(t => t.Text.Length >= 4)) return words;
+        if (tokens.Count < 2 && !tokens.Any(t => t.Text.Length >= MinDigits)) return words;
 
         var remove = new HashSet<int>();
         var added = new List<WordBox>();
@@ -73,11 +73,11 @@ public static class CombFieldMerger
             if (t.Kind != Kind.Border) text.Append(t.Kind == Kind.Maybe ? MaybeDigit(t.Text[0]) : t.Text);
         // The box spans only non-border tokens, so ruling lines at either end do not widen it, yet
         // the border tokens are still removed from the output below.
-        var digitsOnly = trimmed.Where(t => t.Kind != Kind.Border).ToList();
-        var x0 = digitsOnly.Min(t => t.Word.X);
-        var y0 = digitsOnly.Min(t => t.Word.Y);
-        var x1 = digitsOnly.Max(t => t.Right);
-        var y1 = digitsOnly.Max(t => t.Word.Y + t.Word.Height);
+        var withoutBorders = trimmed.Where(t => t.Kind != Kind.Border).ToList();
+        var x0 = withoutBorders.Min(t => t.Word.X);
+        var y0 = withoutBorders.Min(t => t.Word.Y);
+        var x1 = withoutBorders.Max(t => t.Right);
+        var y1 = withoutBorders.Max(t => t.Word.Y + t.Word.Height);
         foreach (var t in trimmed) remove.Add(t.Index);
         // The merged word takes its Line value from the first token of the trimmed run.
         added.Add(new WordBox(text.ToString(), x0, y0, x1 - x0, y1 - y0, trimmed[0].Word.Line));

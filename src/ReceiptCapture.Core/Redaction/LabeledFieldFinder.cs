@@ -331,35 +331,35 @@ public static class LabeledFieldFinder
         // Only the nearest row beneath is read. A word joins that row when its centre is within
         // 0.6 of the taller height of it and the row's nearest word.
         var anchor = found.OrderBy(c => c.Dy).First();
-        var group_for_value = found
+        var row = found
             .Where(c => Math.Abs(c.Dy - anchor.Dy) <= 0.6 * Math.Max(anchor.Word.Height, c.Word.Height))
             .OrderBy(c => c.Word.X).ToList();
 
         // Splits the row, ordered by X, into clusters wherever a gap exceeds twice the taller
         // word's height. Separately printed cells such as 2 7 0 stay in one cluster.
-        var lists = new List<List<(int Index, WordBox Word, double Dy)>> { new() { group_for_value[0] } };
-        for (var k = 1; k < group_for_value.Count; k++)
+        var clusters = new List<List<(int Index, WordBox Word, double Dy)>> { new() { row[0] } };
+        for (var k = 1; k < row.Count; k++)
         {
-            if (Gap(group_for_value[k - 1].Word, group_for_value[k].Word) >
-                2 * Math.Max(group_for_value[k].Word.Height, group_for_value[k - 1].Word.Height))
-                lists.Add(new List<(int Index, WordBox Word, double Dy)>());
-            lists[^1].Add(group_for_value[k]);
+            if (Gap(row[k - 1].Word, row[k].Word) >
+                2 * Math.Max(row[k].Word.Height, row[k - 1].Word.Height))
+                clusters.Add(new List<(int Index, WordBox Word, double Dy)>());
+            clusters[^1].Add(row[k]);
         }
         // Picks the cluster that overlaps the label's own horizontal span the most. The sort is
         // stable, so on a tie (including zero overlap) the leftmost cluster is chosen.
-        var below_group = lists
+        var cluster = clusters
             .OrderByDescending(g => Overlap(g.Min(c => c.Word.X), g.Max(c => c.Word.X + c.Word.Width), left, right))
             .First();
         // Besides the whole cluster, it also tries the cluster without its first word, without its
         // last word, and without both. This lets a stray word from a neighbouring cell fall away.
         // The first version that passes the value test is returned.
-        var candidates = new List<List<(int Index, WordBox Word, double Dy)>> { below_group };
-        if (below_group.Count > 2)
+        var candidates = new List<List<(int Index, WordBox Word, double Dy)>> { cluster };
+        if (cluster.Count > 2)
         {
-            candidates.Add(below_group.Skip(1).ToList());
-            candidates.Add(below_group.Take(below_group.Count - 1).ToList());
+            candidates.Add(cluster.Skip(1).ToList());
+            candidates.Add(cluster.Take(cluster.Count - 1).ToList());
         }
-        if (below_group.Count > 3) candidates.Add(below_group.Skip(1).Take(below_group.Count - 2).ToList());
+        if (cluster.Count > 3) candidates.Add(cluster.Skip(1).Take(cluster.Count - 2).ToList());
 
         foreach (var candidate in candidates)
         {
@@ -431,11 +431,11 @@ public static class LabeledFieldFinder
             Match m = rx.Match(value);
             if (!m.Success) continue;
             var a = int.Parse(m.Groups["a"].Value);
-            var d = int.Parse(m.Groups["b"].Value);
+            var b = int.Parse(m.Groups["b"].Value);
             // Either order of month and day is accepted. With a = 13 and b = 5, the first test
             // fails but the second passes, reading 13 as the day. With a = 13 and b = 13, both
             // tests fail.
-            if ((a is >= 1 and <= 12 && d is >= 1 and <= 31) || (a is >= 1 and <= 31 && d is >= 1 and <= 12))
+            if ((a is >= 1 and <= 12 && b is >= 1 and <= 31) || (a is >= 1 and <= 31 && b is >= 1 and <= 12))
                 return true;
         }
         return false;
