@@ -63,7 +63,7 @@ namespace ReceiptCapture
         public static string? AskText(DependencyObject anchor, string question, string initial)
         {
             var owner = Window.GetWindow(anchor);
-            var answer = new TextBlock { Text = question, TextWrapping = TextWrapping.Wrap, MaxWidth = 360 };
+            var prompt = new TextBlock { Text = question, TextWrapping = TextWrapping.Wrap, MaxWidth = 360 };
             var box = new TextBox { Text = initial, Margin = new Thickness(0, 10, 0, 0), MinWidth = 300 };
             // IsDefault lets Enter fire OK, and IsCancel on Cancel lets Escape close the window
             // with DialogResult false.
@@ -86,7 +86,7 @@ namespace ReceiptCapture
                 ShowInTaskbar = false,
                 Owner = owner,
                 WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-                Content = new StackPanel { Margin = new Thickness(20), Children = { answer, box, buttons } },
+                Content = new StackPanel { Margin = new Thickness(20), Children = { prompt, box, buttons } },
             };
 
             string? result = null;

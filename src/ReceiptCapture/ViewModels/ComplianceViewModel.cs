@@ -611,18 +611,18 @@ public sealed class ComplianceViewModel : ObservableObject
         var pdfs = targets.Count(t => Path.GetExtension(t.FilePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase));
         // The question spells out what cannot be undone, adding a paragraph for each option that
         // deletes content and one for any PDFs.
-        var howDeep = new StringBuilder($"Make clean copies of {targets.Count} file(s) in:\n{folder}\n\nYour originals are not changed.");
-        if (options.TrackedChanges) howDeep.Append("\n\nIn Word files, all tracked changes are accepted: deleted text is removed for good.");
+        var question = new StringBuilder($"Make clean copies of {targets.Count} file(s) in:\n{folder}\n\nYour originals are not changed.");
+        if (options.TrackedChanges) question.Append("\n\nIn Word files, all tracked changes are accepted: deleted text is removed for good.");
         // The wording depends on whether the tracked-changes paragraph already mentioned Word
         // files, so "Word files" is said only once.
-        if (options.HiddenText) howDeep.Append(options.TrackedChanges ? "\nText formatted as hidden is deleted." : "\n\nText formatted as hidden is deleted from Word files.");
+        if (options.HiddenText) question.Append(options.TrackedChanges ? "\nText formatted as hidden is deleted." : "\n\nText formatted as hidden is deleted from Word files.");
         if (pdfs > 0)
-            howDeep.Append($"\n\n{pdfs} PDF(s) are rebuilt from pictures of their pages, which removes everything hidden in them. "
+            question.Append($"\n\n{pdfs} PDF(s) are rebuilt from pictures of their pages, which removes everything hidden in them. "
                 + "This can take a while." + (KeepPdfSearchable ? " Their text stays searchable." : " They will not be searchable."));
-        howDeep.Append("\n\nContinue?");
+        question.Append("\n\nContinue?");
 
         // Only an explicit yes continues; a missing Confirm gives null, which also stops here.
-        if (Confirm?.Invoke(howDeep.ToString()) != true) return;
+        if (Confirm?.Invoke(question.ToString()) != true) return;
 
         IsBusy = true;
         _cts = new CancellationTokenSource();

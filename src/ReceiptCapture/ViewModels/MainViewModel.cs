@@ -423,13 +423,13 @@ public sealed class MainViewModel : ObservableObject
                 // files.
                 if (!IsInsideStore(original) || !File.Exists(original)) continue;
 
-                var sealed_ = original + ".aegis";
-                AppVault.Instance.EncryptFile(original, sealed_);
+                var sealedPath = original + ".aegis";
+                AppVault.Instance.EncryptFile(original, sealedPath);
                 // A plain file is counted as converted only after its sealed copy verifies.
-                AppVault.Instance.Verify(sealed_);
+                AppVault.Instance.Verify(sealedPath);
 
                 converted.Add(original);
-                receipt.FilePath = sealed_;
+                receipt.FilePath = sealedPath;
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or VaultException)
             {
