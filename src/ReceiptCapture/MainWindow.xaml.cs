@@ -134,14 +134,13 @@ namespace ReceiptCapture
                 }
                 if (Keyboard.Modifiers != ModifierKeys.Control)
                     return;
-                Key k = e.Key;
                 // Only the top-row digit keys count; numpad digits are different Key values and
                 // fall through.
-                if (k < Key.D1 || k > Key.D9)
+                if (e.Key < Key.D1 || e.Key > Key.D9)
                     return;
                 // Example: Ctrl+3 gives n = 2 and checks the third nav item, whose Checked event
                 // then switches the page.
-                int n = (int)(e.Key - Key.D1);
+                int n = e.Key - Key.D1;
                 if (n < _navItems.Count)
                     _navItems[n].IsChecked = true;
                 // Marked handled even when n has no matching item, so Ctrl+digit never reaches the

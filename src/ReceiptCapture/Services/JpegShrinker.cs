@@ -59,10 +59,8 @@ public static class JpegShrinker
 
             using var outStream = new MemoryStream();
             encoder.Save(outStream);
-            byte[] newBytes = outStream.ToArray();
-
             // At this point frame's size is the scaled size, not the source size.
-            return new Result(newBytes, frame.PixelWidth, frame.PixelHeight);
+            return new Result(outStream.ToArray(), frame.PixelWidth, frame.PixelHeight);
         }
         catch (Exception ex) when (
             ex is NotSupportedException or IOException or InvalidOperationException

@@ -235,9 +235,8 @@ public sealed class WindowsRedactionService : IRedactionService
         }
 
         // Multi-frame only means pages for TIFF; every other raster has one.
-        int count = Path.GetExtension(path).StartsWith(".tif", StringComparison.OrdinalIgnoreCase)
-            ? (int)decoder.FrameCount : 1;
-        uint frames = (uint)count;
+        uint frames = Path.GetExtension(path).StartsWith(".tif", StringComparison.OrdinalIgnoreCase)
+            ? decoder.FrameCount : 1;
         if (frames > maxPages)
             throw new InvalidOperationException(
                 $"{name} has {frames} pages. This version handles up to {maxPages} pages at a time.");

@@ -255,7 +255,7 @@ public sealed class CompareViewModel : ObservableObject
             var diff = await Task.Run(() => TextDiff.Compare(
                 original.Select(t => DocumentText.Key(t.Text, ignoreCase)).ToList(),
                 revised.Select(t => DocumentText.Key(t.Text, ignoreCase)).ToList(),
-                4000));
+                TextDiff.DefaultMaxChanges));
 
             // Both files are hashed from disk on a worker thread after reading, and the hashes are
             // stored with the file sizes in the report info.

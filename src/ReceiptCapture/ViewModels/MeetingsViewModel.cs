@@ -429,7 +429,6 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
         // Status.
         SaveNow(meeting);
 
-        var stoppedMeeting = meeting;
         // _active is cleared before sealing or transcribing, because SealQuietly does nothing for
         // the active meeting.
         _active = null;
@@ -443,11 +442,11 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
         // Who was on which side of the call, and for how long. Saved now, before the
         // transcript is made, because a transcript that never finishes shouldn't cost the
         // record of who was talking.
-        if (stoppedMeeting.IncludedComputerAudio && _recorder.Activity.Count > 0)
+        if (meeting.IncludedComputerAudio && _recorder.Activity.Count > 0)
         {
             try
             {
-                _store.SaveActivity(stoppedMeeting, _recorder.Activity);
+                _store.SaveActivity(meeting, _recorder.Activity);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ReceiptCapture.Core.Security.VaultException)
             {
@@ -464,17 +463,17 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
         {
             // Three seconds is the shortest thing worth transcribing; a recording from
             // testing the microphone produces nothing but a warning on screen.
-            TranscribeAsync(stoppedMeeting);
+            TranscribeAsync(meeting);
         }
         else
         {
             // Not making a transcript, so nothing else will read the audio file again.
-            SealQuietly(stoppedMeeting);
+            SealQuietly(meeting);
         }
 
         // CanSuggestSpeakers depends on the activity record saved just above, so the selected
         // meeting's speaker state is worked out again.
-        if (Selected == stoppedMeeting)
+        if (Selected == meeting)
         {
             UpdateSpeakerState();
         }
@@ -1051,10 +1050,8 @@ public sealed class MeetingsViewModel : ObservableObject, IDisposable
         TimerText = IsPaused ? "Paused  " + MeetingFormat.Duration(elapsed) : MeetingFormat.Duration(elapsed);
 
         // Show something useful even between peaks.
-        double mic = Math.Max(Math.Sqrt(_recorder.TakeMicLevel()), MicLevel * 0.85);
-        double computer = Math.Max(Math.Sqrt(_recorder.TakeComputerLevel()), ComputerLevel * 0.85);
-        MicLevel = mic;
-        ComputerLevel = computer;
+        MicLevel = Math.Max(Math.Sqrt(_recorder.TakeMicLevel()), MicLevel * 0.85);
+        ComputerLevel = Math.Max(Math.Sqrt(_recorder.TakeComputerLevel()), ComputerLevel * 0.85);
 
         _ticks++;
         // 20 ticks at 100 ms is 2 seconds.

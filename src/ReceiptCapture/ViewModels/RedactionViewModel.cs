@@ -633,8 +633,7 @@ public sealed class RedactionViewModel : ObservableObject
                 await Task.Yield(); // let the UI repaint the status
 
                 var page = _pages[i];
-                var pageIndex = i;
-                var pageRegions = approved.Where(r => r.Page == pageIndex).ToList();
+                var pageRegions = approved.Where(r => r.Page == i).ToList();
 
                 // Every page is burned and re-encoded even when it has no regions, so the output
                 // is image-only throughout.

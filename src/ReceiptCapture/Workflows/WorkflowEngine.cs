@@ -216,12 +216,10 @@ public sealed class WorkflowEngine : IDisposable
                 // Cap the enumeration. Thousands of files is already far more backlog than anyone
                 // intends to process; anything beyond is left for the folder's FileSystemWatcher,
                 // which keeps picking up new arrivals regardless of this initial sweep's cap.
-                var cap = 2000;
-
                 // Each found file goes through Enqueue, so the same filters and the _pending check
                 // apply as for watcher events.
                 foreach (var f in FolderScan.Enumerate(
-                             wf.WatchFolder, wf.IncludeSubfolders, cap).Files)
+                             wf.WatchFolder, wf.IncludeSubfolders, FolderScan.DefaultMaxFiles).Files)
                     Enqueue(wf, f.FullPath);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
